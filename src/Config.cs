@@ -1,6 +1,7 @@
 /*
- * Holds the fixed server base, download tuning limits, intervals for checks and prompts, and the
- * public modulus used by Sign. Everything is a compile-time constant except TestMode.
+ * Holds the server base, download tuning limits, intervals for checks and prompts, and the public
+ * modulus used by Sign. Everything is a compile-time constant except Server, which the environment
+ * variable TELDALIO_LAUNCHER_SERVER replaces when set, and TestMode.
  */
 using System;
 
@@ -11,7 +12,7 @@ namespace ObtaFen
         /// <summary>
         /// Base that Api prefixes to every request path.
         /// </summary>
-        public const string Server = "https://play.launcher.example";
+        public static readonly string Server = Environment.GetEnvironmentVariable("TELDALIO_LAUNCHER_SERVER") ?? "https://play.launcher.example";
         public const string GameId = "gm";
         public const int Parallel = 4;          // одновременных Range-кусков на манифест
         public const int RangeMaxMb = 16;

@@ -371,7 +371,7 @@ namespace ObtaFen
             {
                 try
                 {
-                    var req = new HttpRequestMessage(HttpMethod.Get, "https://play.launcher.example/api/idx/" + sha);
+                    var req = new HttpRequestMessage(HttpMethod.Get, Config.Server + "/api/idx/" + sha);
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Api.Token);
                     using (var stall = CancellationTokenSource.CreateLinkedTokenSource(ct))
                     {
@@ -435,7 +435,7 @@ namespace ObtaFen
                 {
                     using (var stall = CancellationTokenSource.CreateLinkedTokenSource(ct))
                     {
-                        var req = new HttpRequestMessage(HttpMethod.Get, "https://play.launcher.example/api/pack/" + Uri.EscapeDataString(rg.Pack));
+                        var req = new HttpRequestMessage(HttpMethod.Get, Config.Server + "/api/pack/" + Uri.EscapeDataString(rg.Pack));
                         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Api.Token);
                         // The Range header's end is inclusive, hence end - 1.
                         req.Headers.Range = new RangeHeaderValue(start, end - 1);

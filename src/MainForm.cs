@@ -24,7 +24,7 @@ namespace ObtaFen
 {
     // Главное окно без рамки: интерфейс в WebView2 из ресурсов (https://app.teldalio/),
     // команды приходят из страницы сообщениями, события уходят в неё через Push.
-    internal class MainForm : Form
+    internal partial class MainForm : Form
     {
         /// <summary>
         /// Shared with GameRunner; its Busy flag gates play, folder change, uninstall, self-update
@@ -472,6 +472,7 @@ namespace ObtaFen
             }
         }
 
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
@@ -482,6 +483,7 @@ namespace ObtaFen
                 Padding = new Padding(GripPx);
             }
         }
+#endif
 
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -1058,7 +1060,7 @@ namespace ObtaFen
                     return;
                 }
                 string tmp = Path.Combine(Paths.Root, "EltaNia.new");
-                byte[] bytes = await Api.Http.GetByteArrayAsync("https://play.launcher.example/dl/launcher?update=1");
+                byte[] bytes = await Api.Http.GetByteArrayAsync(Config.Server + "/dl/launcher?update=1");
                 // The whole file is held in memory and its hash compared as a hex string before
                 // anything touches the disk.
                 if (Hash.Sha256Hex(bytes) != sha)
@@ -1092,9 +1094,9 @@ namespace ObtaFen
 
         private async Task BackgroundUpdate()
         {
-            // Without a token nothing is checked, and a run already in progress makes this call a
-            // no-op.
-            if (!Api.HasToken || _bgRun)
+            // Without a token or with the background option off nothing is checked, and a run
+            // already in progress makes this call a no-op.
+            if (!Api.HasToken || _bgRun || !_st.Background)
             {
                 return;
             }

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Win32;
+using Xunit;
+
+namespace ObtaFen.Tests
+{
+    public class RulesTests
+    {
+        static byte[] Index(long size, params int[] raws)
+        {
+            var ms = new MemoryStream();
+            using (var w = new BinaryWriter(ms))
+            {
+                w.Write(Encoding.ASCII.GetBytes("TCI1")); w.Write(size); w.Write(raws.Length);
+                w.Write(1); w.Write(4); w.Write(Encoding.UTF8.GetBytes("p000"));
+                long off = 0;
+                foreach (int r in raws) { w.Write(new byte[16]); w.Write(0); w.Write(off); w.Write(r - 1); w.Write(r); w.Write((byte)1); off += r - 1; }
+            }
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void ChunkIndexParsesItsLayoutAndRefusesBrokenOnes()
+        {
+            ChunkIndex x = ChunkIndex.Parse(Index(300, 100, 200));
+            Assert.Equal(2, x.Count);
+            Assert.Equal(new[] { "p000" }, x.Packs);
+            Assert.Equal(new long[] { 0, 100 }, x.At);
+            Assert.Equal(new long[] { 0, 99 }, x.Off);
+            Assert.Equal(new[] { 199, 0 }.Take(1), x.Stored.Skip(1));
+            Assert.Equal(32, x.Md5.Length);
+            Assert.ThrowsAny<Exception>(() => ChunkIndex.Parse(Index(301, 100, 200)));          // pieces don't add up
+            Assert.ThrowsAny<Exception>(() => ChunkIndex.Parse(Index(300, 100, 200).Take(40).ToArray())); // cut short
+            var bad = Index(300, 100, 200); bad[0] = (byte)'X';
+            Assert.ThrowsAny<Exception>(() => ChunkIndex.Parse(bad));
+        }
+
+        static string Sha(byte[] b) { using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
+
+        [Fact]
+        public async System.Threading.Tasks.Task UpdaterTrustsItsStateUnlessVerifyingAndReportsOffline()
+        {
+            string dir = Launcher.TempDir(), file = Path.Combine(dir, "Game.exe");
+            var st = new Settings { GameDir = dir };
+            var stages = new List<string>();
+            var upd = new Updater(st) { OnProgress = p => stages.Add(p.Stage + ":" + p.Error) };
+
+            // nothing listens: the check's code ends the run
+            Assert.False(await upd.Run(false));
+            Assert.Equal("error:offline", stages.Last());
+
+            byte[] good = Encoding.UTF8.GetBytes("game v1");
+            File.WriteAllBytes(file, good);
+            var t = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(file, t);
+            var manifest = new { ok = true, version = new { version = "1.0.0", exe = "Game.exe", files = new[] { new { p = "Game.exe", s = good.Length, h = Sha(good), i = "00" } } } };
+            using (new Listener(rq => rq.Url.AbsolutePath == "/api/check" ? Listener.Reply(200, manifest) : Listener.Reply(403, new { ok = false })))
+            {
+                // no state yet: the file is hashed and found right
+                bool ok = await upd.Run(false);
+                Assert.True(ok, string.Join(",", stages));
+                Assert.Equal("1.0.0", upd.InstalledVersion);
+                Assert.Equal(file, upd.InstalledExe);
+                Assert.Equal(good.Length, upd.InstalledBytes);
+
+                // same size and write time as its entry: taken as present without hashing
+                File.WriteAllBytes(file, Encoding.UTF8.GetBytes("game v2"));
+                File.SetLastWriteTimeUtc(file, t);
+                Assert.True(await upd.Run(false), string.Join(",", stages));
+
+                // verify hashes it, and the damaged file goes to DeltaUpdater (refused here)
+                Assert.False(await upd.Run(true));
+                Assert.Equal("error:denied", stages.Last());
+                Assert.False(upd.Busy);
+            }
+        }
+
+        [Fact]
+        public void InstallerCopiesItselfAndCleansOldVersions()
+        {
+            Paths.Ensure();
+            if (File.Exists(Paths.InstalledExe)) File.Delete(Paths.InstalledExe);
+            Assert.True(Installer.EnsureInstalled());
+            Assert.Equal(File.ReadAllBytes(Launcher.Exe), File.ReadAllBytes(Paths.InstalledExe));
+            using (var k = Registry.CurrentUser.OpenSubKey(Installer.UninstallKey))
+                Assert.Equal("\"" + Paths.InstalledExe + "\" --uninstall", k.GetValue("UninstallString"));
+
+            string bin = Path.Combine(Paths.Root, "bin");
+            Directory.CreateDirectory(Path.Combine(bin, "0.9.0"));
+            Directory.CreateDirectory(Path.Combine(bin, Program.Version));
+            File.WriteAllText(Paths.InstalledExe + ".old.exe", "old");
+            File.WriteAllText(Path.Combine(Paths.Root, "ticket.json"), "{\"ticket\":\"t\"}");
+            Installer.CleanupOld();
+            Assert.False(Directory.Exists(Path.Combine(bin, "0.9.0")));
+            Assert.True(Directory.Exists(Path.Combine(bin, Program.Version)));
+            Assert.False(File.Exists(Paths.InstalledExe + ".old.exe"));
+            Assert.False(File.Exists(Path.Combine(Paths.Root, "ticket.json")));
+            Assert.Equal("{\"ticket\":\"t\"}", Vault.ReadText(Path.Combine(Paths.Root, "ticket.dat")));
+        }
+
+        [Fact]
+        public void ResourcesServeTheEmbeddedPageOnly()
+        {
+            Assert.Null(Resources.Ui("no-such-file.css"));
+        }
+
+        [Fact]
+        public void SettingsTakeTheLegacyFileAndSealIt()
+        {
+            Paths.Ensure();
+            File.Delete(Paths.SettingsFile);
+            File.WriteAllText(Paths.LegacySettingsFile, "{\"Lang\":\"en\",\"GameDir\":\"/tmp/g\",\"Tray\":false}");
+            Settings st = Settings.Load();
+            Assert.Equal("en", st.Lang);
+            Assert.False(st.Tray);
+            Assert.True(st.Background);
+            Assert.False(string.IsNullOrEmpty(st.InstallId));
+            Assert.False(File.Exists(Paths.LegacySettingsFile));
+            Assert.Equal(st.InstallId, Settings.Load().InstallId);
+        }
+
+        [Fact]
+        public void LogUpgradesAPlainLogAndReadsItBack()
+        {
+            Paths.Ensure();
+            typeof(Log).GetField("_upgraded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            File.WriteAllText(Paths.LogFile, "\uFEFFold line one\r\n\r\nold line two\r\n");
+            Log.Write("new line");
+            string[] raw = File.ReadAllLines(Paths.LogFile);
+            Assert.Equal("#TELDALIO-LOG-1", raw[0]);
+            Assert.DoesNotContain(raw, l => l.Contains("old line"));
+            File.AppendAllText(Paths.LogFile, "not-a-sealed-line\r\n");
+            string plain = Log.ReadPlain();
+            Assert.StartsWith("old line one\r\nold line two\r\n", plain);
+            Assert.Contains(" new line\r\n", plain);
+            Assert.EndsWith("[строка не прочитана]\r\n", plain);
+        }
+    }
+}
