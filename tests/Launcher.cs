@@ -1,9 +1,9 @@
 // Test harness: runs the real EltaNia.exe under Mono with its WebView2 stand-in and talks to it as the page would.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Web.Script.Serialization;
 
 namespace ObtaFen.Tests
@@ -14,7 +14,7 @@ namespace ObtaFen.Tests
         public static string Exe { get { return typeof(ObtaFen.Program).Assembly.Location; } }
         public readonly string Root;
         readonly Process _p;
-        readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
+        readonly List<string> _lines = new List<string>();   // output lines not yet taken
         int _id;
 
         /// <summary>Root: the launcher's data folder; settings.json there (the plain legacy form) sets its game folder.</summary>
@@ -31,22 +31,29 @@ namespace ObtaFen.Tests
             si.EnvironmentVariables["TELDALIO_LAUNCHER_ROOT"] = root;
             if (server != null) si.EnvironmentVariables["TELDALIO_LAUNCHER_SERVER"] = server;
             _p = Process.Start(si);
-            _p.OutputDataReceived += (s, e) => { if (e.Data != null) _lines.Add(e.Data); };
+            _p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
             _p.BeginOutputReadLine();
             Line(l => l.StartsWith("# GET https://app.teldalio/index.html"));
         }
 
         public void Send(string line) { _p.StandardInput.WriteLine(line); _p.StandardInput.Flush(); }
 
-        /// <summary>The first output line that matches, within the time given.</summary>
+        /// <summary>Takes the first output line not yet taken that matches, waiting up to the time given.</summary>
         public string Line(Func<string, bool> match, int sec = 30)
         {
             var until = DateTime.UtcNow.AddSeconds(sec);
-            string l;
-            while (_lines.TryTake(out l, Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds)))
-                if (match(l)) return l;
+            lock (_lines)
+                while (true)
+                {
+                    int i = _lines.FindIndex(l => match(l));
+                    if (i >= 0) { string l = _lines[i]; _lines.RemoveAt(i); return l; }
+                    if (!Monitor.Wait(_lines, Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds))) break;
+                }
             throw new TimeoutException("no such line from the launcher");
         }
+
+        /// <summary>Forgets the output so far.</summary>
+        public void Skip() { lock (_lines) _lines.Clear(); }
 
         /// <summary>Sends a page command and returns its reply {id, ok, result, error}.</summary>
         public Dictionary<string, object> Ask(string cmd, object args = null, int sec = 30)
@@ -65,6 +72,8 @@ namespace ObtaFen.Tests
                 && (match == null || match(Json.Deserialize<Dictionary<string, object>>(l)["data"] as Dictionary<string, object>)), sec));
             return e["data"];
         }
+
+        public bool Exits(int sec) { return _p.WaitForExit(sec * 1000); }
 
         public void Dispose()
         {

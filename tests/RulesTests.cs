@@ -143,3 +143,105 @@ namespace ObtaFen.Tests
         }
     }
 }
+
+namespace ObtaFen.Tests
+{
+    public class RunRulesTests
+    {
+        static Dictionary<string, object> TicketReply(string version, long exp)
+        {
+            string t = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"tag\":\"all\"}"));
+            return new Dictionary<string, object> { { "ok", true }, { "ticket", t }, { "sig", "c2ln" }, { "exp", exp }, { "version", version } };
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TicketPrepareTakesTheServersOrAFreshSavedOne()
+        {
+            string game = Launcher.TempDir(), store = Path.Combine(Paths.Root, "ticket.dat");
+            Directory.CreateDirectory(Path.Combine(game, "G_Data"));
+            var st = new Settings();
+            long later = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds();
+            Paths.Ensure();
+            File.Delete(store);
+            Api.UseToken("t");
+            Dictionary<string, object> answer = TicketReply("1.1", later);
+            using (new Listener(rq => answer == null ? Listener.Reply(403, new { ok = false, code = "banned" }) : Listener.Reply(200, answer)))
+            {
+                Assert.Equal("update", await Ticket.Prepare(st, game, "1.0"));
+                Assert.False(File.Exists(Path.Combine(game, Ticket.TicketName)));
+                Assert.Null(await Ticket.Prepare(st, game, "1.1"));
+                Assert.Contains("\"v\":\"1.1\"", File.ReadAllText(Path.Combine(game, Ticket.TicketName)));
+                Assert.Equal("ok", File.ReadAllText(Path.Combine(game, Ticket.LiveName)));
+                Assert.True(File.Exists(Path.Combine(game, "G_Data", "StreamingAssets", ".thx")));
+                answer = null;
+                Assert.Equal("banned", await Ticket.Prepare(st, game, "1.1"));
+            }
+            // offline: the saved ticket, while it is fresh and of this version
+            File.Delete(Path.Combine(game, Ticket.TicketName));
+            Assert.Null(await Ticket.Prepare(st, game, "1.1"));
+            Assert.True(File.Exists(Path.Combine(game, Ticket.TicketName)));
+            Assert.Equal("offline_no_ticket", await Ticket.Prepare(st, game, "1.2"));
+            Vault.WriteText(store, Launcher.Json.Serialize(TicketReply("1.1", later - 7200000)));
+            Assert.Equal("offline_no_ticket", await Ticket.Prepare(st, game, "1.1"));
+            Api.UseToken(null);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task DeltaUpdaterRetriesAFailedRange()
+        {
+            byte[] content = Encoding.UTF8.GetBytes("the whole file, one chunk");
+            byte[] md5;
+            using (var m = MD5.Create()) md5 = m.ComputeHash(content);
+            var ms = new MemoryStream();
+            using (var w = new BinaryWriter(ms))
+            {
+                w.Write(Encoding.ASCII.GetBytes("TCI1")); w.Write((long)content.Length); w.Write(1);
+                w.Write(1); w.Write(1); w.Write(Encoding.UTF8.GetBytes("p"));
+                w.Write(md5); w.Write(0); w.Write(0L); w.Write(content.Length); w.Write(content.Length); w.Write((byte)0);
+            }
+            byte[] idx = ms.ToArray();
+            int packs = 0;
+            string dir = Launcher.TempDir();
+            using (new Listener(rq => rq.Url.AbsolutePath.StartsWith("/api/idx/") ? Listener.Reply(200, idx)
+                : ++packs == 1 ? Listener.Reply(500, new { ok = false }) : Listener.Reply(206, content)))
+            {
+                var du = new DeltaUpdater(dir, Path.Combine(dir, ".tmp"), new Progress(), p => { });
+                var f = new GameFile { p = "a/f.bin", s = content.Length, h = Sha(content), i = Sha(idx) };
+                await du.Run(new List<GameFile> { f }, new List<string>(), System.Threading.CancellationToken.None);
+            }
+            Assert.Equal(2, packs);
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(dir, "a", "f.bin")));
+        }
+
+        static string Sha(byte[] b) { using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
+
+        [Fact]
+        public void ExitCrashKnownNeedsTheQuitBlockAndACleanPlayerLog()
+        {
+            string game = Launcher.TempDir(), title = "GM-" + Path.GetFileName(game);
+            Directory.CreateDirectory(Path.Combine(game, "G_Data"));
+            File.WriteAllText(Path.Combine(game, "G_Data", "app.info"), "ObtaFen\n" + title + "\n");
+            File.WriteAllText(Path.Combine(game, "teldalio_state.json"), "{\"version\":\"1\",\"exe\":\"G.exe\",\"files\":{}}");
+            string logs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "AppData", "LocalLow", "ObtaFen", title);
+            Directory.CreateDirectory(logs);
+            var runner = new GameRunner(new Settings { GameDir = game }, new Updater(new Settings { GameDir = game }));
+            var known = typeof(GameRunner).GetMethod("ExitCrashKnown", BindingFlags.NonPublic | BindingFlags.Instance);
+            DateTime since = DateTime.Now.AddSeconds(-30);
+            Func<string, string, bool> check = (quit, player) =>
+            {
+                File.WriteAllText(Path.Combine(logs, "quit_log.txt"), quit);
+                File.WriteAllText(Path.Combine(logs, "Player.log"), player);
+                return (bool)known.Invoke(runner, new object[] { 4120, since });
+            };
+            string head = "---- " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + " процесс 4120\n";
+            string clean = "loading\nPlayerConnection::Cleanup\n";
+            Assert.True(check("---- 01.01.2020 00:00:00 процесс 1\nWATCHDOG\n" + head + "служебный объект выгружен\n", clean));
+            Assert.False(check(head + "служебный объект выгружен\nWATCHDOG\n", clean));
+            Assert.False(check(head + "выход\n", clean));
+            Assert.False(check(head + "служебный объект выгружен\n", "Crash!!!\n" + clean));
+            Assert.False(check(head + "служебный объект выгружен\n", "loading\n"));
+            Assert.False(check(head.Replace("4120", "4121") + "служебный объект выгружен\n", clean));
+            Assert.False(check("---- 01.01.2020 00:00:00 процесс 4120\nслужебный объект выгружен\n", clean));
+        }
+    }
+}
