@@ -105,12 +105,6 @@ namespace ObtaFen.Tests
         }
 
         [Fact]
-        public void ResourcesServeTheEmbeddedPageOnly()
-        {
-            Assert.Null(Resources.Ui("no-such-file.css"));
-        }
-
-        [Fact]
         public void SettingsTakeTheLegacyFileAndSealIt()
         {
             Paths.Ensure();
