@@ -95,6 +95,7 @@ namespace ObtaFen.Tests
             Directory.CreateDirectory(Path.Combine(bin, "0.9.0"));
             Directory.CreateDirectory(Path.Combine(bin, Program.Version));
             File.WriteAllText(Paths.InstalledExe + ".old.exe", "old");
+            File.Delete(Path.Combine(Paths.Root, "ticket.dat"));
             File.WriteAllText(Path.Combine(Paths.Root, "ticket.json"), "{\"ticket\":\"t\"}");
             Installer.CleanupOld();
             Assert.False(Directory.Exists(Path.Combine(bin, "0.9.0")));
