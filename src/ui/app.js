@@ -91,6 +91,7 @@ async function start() {
   for (const k of ['tray', 'background', 'liveBg']) $('opt-' + k).checked = S[k];
   document.body.classList.toggle('live', S.liveBg);
   running = S.running; busy = S.busy;
+  on.winState(S);
   applyLang();
   S.hasKey ? main() : keyScreen();
 }
