@@ -41,8 +41,6 @@ namespace ObtaFen.Tests
             Assert.ThrowsAny<Exception>(() => ChunkIndex.Parse(bad));
         }
 
-        static string Sha(byte[] b) { using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
-
         [Fact]
         public async System.Threading.Tasks.Task UpdaterTrustsItsStateUnlessVerifyingAndReportsOffline()
         {
@@ -59,7 +57,7 @@ namespace ObtaFen.Tests
             File.WriteAllBytes(file, good);
             var t = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
             File.SetLastWriteTimeUtc(file, t);
-            var manifest = new { ok = true, version = new { version = "1.0.0", exe = "Game.exe", files = new[] { new { p = "Game.exe", s = good.Length, h = Sha(good), i = "00" } } } };
+            var manifest = new { ok = true, version = new { version = "1.0.0", exe = "Game.exe", files = new[] { new { p = "Game.exe", s = good.Length, h = Hash.Sha256Hex(good), i = "00" } } } };
             using (new Listener(rq => rq.Url.AbsolutePath == "/api/check" ? Listener.Reply(200, manifest) : Listener.Reply(403, new { ok = false })))
             {
                 // no state yet: the file is hashed and found right
@@ -201,14 +199,12 @@ namespace ObtaFen.Tests
                 : ++packs == 1 ? Listener.Reply(500, new { ok = false }) : Listener.Reply(206, content)))
             {
                 var du = new DeltaUpdater(dir, Path.Combine(dir, ".tmp"), new Progress(), p => { });
-                var f = new GameFile { p = "a/f.bin", s = content.Length, h = Sha(content), i = Sha(idx) };
+                var f = new GameFile { p = "a/f.bin", s = content.Length, h = Hash.Sha256Hex(content), i = Hash.Sha256Hex(idx) };
                 await du.Run(new List<GameFile> { f }, new List<string>(), System.Threading.CancellationToken.None);
             }
             Assert.Equal(2, packs);
             Assert.Equal(content, File.ReadAllBytes(Path.Combine(dir, "a", "f.bin")));
         }
-
-        static string Sha(byte[] b) { using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
 
         [Fact]
         public void ExitCrashKnownNeedsTheQuitBlockAndACleanPlayerLog()
