@@ -84,7 +84,6 @@ namespace ObtaFen
             // Only the setting "en" passes "en"; any other value, including null, launches with
             // "ru".
             _proc = Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = gameDir, UseShellExecute = false, Arguments = "-lang " + (_st.Lang == "en" ? "en" : "ru") });
-            _proc.EnableRaisingEvents = true;
             _alive = new Timer(delegate { if (Running) Ticket.Alive(_gameDir, _sig, "on"); }, null, 5000, 5000); // пока игра жива — раз в 5 с
             _started = DateTime.UtcNow;
             // If reading the id throws, pid stays 0, and ExitCrashKnown then always returns false.
@@ -92,26 +91,12 @@ namespace ObtaFen
             DateTime startedLocal = DateTime.Now;    // в quit_log время записано по локальным часам
             if (OnRunningChanged != null) OnRunningChanged(true);
             Log.Write("Игра запущена " + _version);
-            ApiResult r = await Api.Event("game_start", new { version = _version });
-            _playId = r.Ok ? J.GetLong(r.Data, "playId") : 0;
-            // Timer callback is async void; the first tick comes after 60 s and is skipped until
-            // game_start has produced a playId.
-            _beat = new Timer(async delegate
-            {
-                if (_playId <= 0 || !Running) return;
-                ApiResult b = await Api.Event("heartbeat", new { playId = _playId });
-                if (!b.Ok) return;
-                string st = J.Get(b.Data, "status", "ok");
-                if (st == "kick") // выгнали: статус в билет, а не записался — «bye»
-                {
-                    // If the hard status cannot be written, the alive timer is stopped first so it
-                    // cannot overwrite "bye" with "on" 5 s later.
-                    if (!Ticket.Live(gameDir, "hard")) { if (_alive != null) _alive.Dispose(); Ticket.Alive(gameDir, _sig, "bye"); Log.Write("«Выгнать»: статус игре не записался — пишу «bye»"); }
-                }
-                else if (st != "ok") { Ticket.Live(gameDir, "soft"); } // иной статус — в билет
-            }, null, 60000, 60000);
+            // The handler is attached before game_start is awaited and waits for it, so a game that
+            // leaves while game_start is pending still has its timers stopped and its game_end sent.
+            var begun = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             _proc.Exited += async delegate
             {
+                await begun.Task;
                 // Both timers are disposed before AliveOff so no late "on" can follow it.
                 if (_beat != null) _beat.Dispose(); if (_alive != null) _alive.Dispose();
                 Ticket.AliveOff(_gameDir);
@@ -155,6 +140,26 @@ namespace ObtaFen
                 if (OnRunningChanged != null) OnRunningChanged(false);
                 if (OnExited != null) OnExited(min, crashed);
             };
+            _proc.EnableRaisingEvents = true;
+            ApiResult r = await Api.Event("game_start", new { version = _version });
+            _playId = r.Ok ? J.GetLong(r.Data, "playId") : 0;
+            // Timer callback is async void; the first tick comes after 60 s and is skipped until
+            // game_start has produced a playId.
+            _beat = new Timer(async delegate
+            {
+                if (_playId <= 0 || !Running) return;
+                ApiResult b = await Api.Event("heartbeat", new { playId = _playId });
+                if (!b.Ok) return;
+                string st = J.Get(b.Data, "status", "ok");
+                if (st == "kick") // выгнали: статус в билет, а не записался — «bye»
+                {
+                    // If the hard status cannot be written, the alive timer is stopped first so it
+                    // cannot overwrite "bye" with "on" 5 s later.
+                    if (!Ticket.Live(gameDir, "hard")) { if (_alive != null) _alive.Dispose(); Ticket.Alive(gameDir, _sig, "bye"); Log.Write("«Выгнать»: статус игре не записался — пишу «bye»"); }
+                }
+                else if (st != "ok") { Ticket.Live(gameDir, "soft"); } // иной статус — в билет
+            }, null, 60000, 60000);
+            begun.SetResult(true);
             return null;
         }
 

@@ -207,6 +207,40 @@ namespace ObtaFen.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task GameRunnerEndsASessionWhoseGameLeftBeforeGameStartAnswered()
+        {
+            string game = Launcher.TempDir(), title = "GM-" + Path.GetFileName(game);
+            Directory.CreateDirectory(Path.Combine(game, "GoneMissing_Data"));
+            File.WriteAllText(Path.Combine(game, "GoneMissing_Data", "app.info"), "ObtaFen\n" + title + "\n");
+            File.Copy(Path.Combine(World.Repo, "stubs", "Game", "bin", "Release", "net48", "GoneMissing.exe"), Path.Combine(game, "GoneMissing.exe"));
+            File.WriteAllText(Path.Combine(game, "teldalio_state.json"), "{\"version\":\"1.1\",\"exe\":\"GoneMissing.exe\",\"files\":{}}");
+            File.WriteAllText(Path.Combine(game, "stand-in.quit"), "0");
+            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "AppData", "LocalLow", "ObtaFen", title, "Player.log");
+            Func<bool> gone = () => { try { return File.ReadAllText(log).Contains("Cleanup"); } catch { return false; } };
+            var st = new Settings { GameDir = game };
+            var runner = new GameRunner(st, new Updater(st));
+            var ended = new System.Threading.ManualResetEventSlim();
+            runner.OnRunningChanged = running => { if (!running) ended.Set(); };
+            var events = new List<string>();
+            Api.UseToken("t");
+            using (new Listener(rq =>
+            {
+                if (rq.Url.AbsolutePath == "/api/ticket") return Listener.Reply(200, TicketReply("1.1", 0));
+                string body = new StreamReader(rq.InputStream).ReadToEnd();
+                lock (events) events.Add(body);
+                // game_start answers only once the game has already left
+                if (body.Contains("game_start")) { for (int i = 0; i < 100 && !gone(); i++) System.Threading.Thread.Sleep(100); System.Threading.Thread.Sleep(1000); }
+                return Listener.Reply(200, new { ok = true, playId = 7 });
+            }))
+            {
+                Assert.Null(await runner.Start());
+                Assert.True(ended.Wait(20000));
+                lock (events) Assert.Contains(events, e => e.Contains("\"kind\":\"game_end\",\"data\":{\"playId\":7"));
+            }
+            Api.UseToken(null);
+        }
+
+        [Fact]
         public void ExitCrashKnownNeedsTheQuitBlockAndACleanPlayerLog()
         {
             string game = Launcher.TempDir(), title = "GM-" + Path.GetFileName(game);
