@@ -155,9 +155,11 @@ namespace ObtaFen
         /// <summary>Перезапустить лаунчер из папки установки</summary>
         public static void Restart()
         {
-            // ReleaseMutex throws when this thread does not own the mutex; the error is ignored,
-            // and Environment.Exit then ends the process at once.
+            // ReleaseMutex throws when this thread does not own the mutex; the error is ignored.
+            // The handle is closed before the new copy starts, as after an install, so that copy
+            // finds the name free and creates it as owner; Environment.Exit then ends this process.
             try { _mutex?.ReleaseMutex(); } catch { }
+            _mutex?.Dispose();
             Process.Start(new ProcessStartInfo(Paths.InstalledExe) { UseShellExecute = true });
             Environment.Exit(0);
         }
