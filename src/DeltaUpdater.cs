@@ -517,21 +517,26 @@ namespace ObtaFen
         /// <summary>
         /// Fills buf completely, in reads of at most 128 KiB. Every read adds to the shared byte
         /// counter, stamps the last-byte time and re-arms the 45-second timer, so stall limits
-        /// inactivity rather than total transfer time. Returns buf.Length.
+        /// inactivity rather than total transfer time. Returns buf.Length; when it fails partway,
+        /// its bytes leave the counter again, as Fetch only takes back whole reads.
         /// </summary>
         private async Task<long> ReadExact(Stream src, byte[] buf, CancellationTokenSource stall, CancellationToken ct)
         {
             int got = 0;
-            while (got < buf.Length)
+            try
             {
-                int n = await src.ReadAsync(buf, got, Math.Min(128 << 10, buf.Length - got), stall.Token).ConfigureAwait(false);
-                // A read of zero bytes before buf is full means the connection ended early.
-                if (n <= 0) throw new IOException("связь оборвалась");
-                got += n;
-                Interlocked.Add(ref _done, n);
-                Interlocked.Exchange(ref _lastBytesAt, DateTime.UtcNow.Ticks);
-                stall.CancelAfter(TimeSpan.FromSeconds(45));
+                while (got < buf.Length)
+                {
+                    int n = await src.ReadAsync(buf, got, Math.Min(128 << 10, buf.Length - got), stall.Token).ConfigureAwait(false);
+                    // A read of zero bytes before buf is full means the connection ended early.
+                    if (n <= 0) throw new IOException("связь оборвалась");
+                    got += n;
+                    Interlocked.Add(ref _done, n);
+                    Interlocked.Exchange(ref _lastBytesAt, DateTime.UtcNow.Ticks);
+                    stall.CancelAfter(TimeSpan.FromSeconds(45));
+                }
             }
+            catch { Interlocked.Add(ref _done, -got); throw; }
             return got;
         }
 
