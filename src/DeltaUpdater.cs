@@ -467,10 +467,10 @@ namespace ObtaFen
                                     {
                                         var skip = new byte[pc.Off - cur];
                                         // counted tracks the bytes received in this attempt.
-                                        long n = counted; counted = n + await ReadExact(src, skip, stall, ct).ConfigureAwait(false); cur = pc.Off;
+                                        counted += await ReadExact(src, skip, stall, ct).ConfigureAwait(false); cur = pc.Off;
                                     }
                                     var data = new byte[pc.Stored];
-                                    long n2 = counted; counted = n2 + await ReadExact(src, data, stall, ct).ConfigureAwait(false);
+                                    counted += await ReadExact(src, data, stall, ct).ConfigureAwait(false);
                                     cur += pc.Stored;
                                     // Kind 1 is Deflate-compressed to Raw bytes; pieces of other
                                     // kinds are stored as is.
