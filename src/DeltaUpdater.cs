@@ -212,7 +212,7 @@ namespace ObtaFen
                     // MiB. Example: a range from 0 ending at 1500 takes a piece at 40000 (gap
                     // 38500) but not one at 70000 (gap 68500).
                     if (last == null || last.Pack != pc.Pack || pc.Off < last.End
-                        || pc.Off - last.End > 64 << 10 || pc.Off + pc.Stored - last.Start > 16 << 20)
+                        || pc.Off - last.End > 64 << 10 || pc.Off + pc.Stored - last.Start > Config.RangeMaxMb << 20)
                     {
                         ranges.Add(last = new Range { Pack = pc.Pack });
                     }
@@ -260,7 +260,7 @@ namespace ObtaFen
                         // Four workers drain a shared queue. The first exception is kept with
                         // CompareExchange, the other workers stop taking new ranges after their
                         // current one, and the exception is rethrown once all have finished.
-                        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(async () =>
+                        await Task.WhenAll(Enumerable.Range(0, Config.Parallel).Select(_ => Task.Run(async () =>
                         {
                             Range rg;
                             while (Volatile.Read(ref fail) == null && queue.TryDequeue(out rg))
@@ -377,7 +377,7 @@ namespace ObtaFen
                     {
                         // Each attempt gets 45 seconds. A timeout not caused by ct lands in the
                         // general catch and is retried.
-                        stall.CancelAfter(TimeSpan.FromSeconds(45));
+                        stall.CancelAfter(TimeSpan.FromSeconds(Config.StallSec));
                         using (var resp = await Api.Dl.SendAsync(req, HttpCompletionOption.ResponseContentRead, stall.Token).ConfigureAwait(false))
                         {
                             if (resp.StatusCode == HttpStatusCode.Unauthorized || resp.StatusCode == HttpStatusCode.Forbidden)
@@ -411,7 +411,7 @@ namespace ObtaFen
             // The delay is 2^attempt seconds, capped at 30: attempt 1 waits 2 s, attempt 3 waits 8
             // s, and attempt 5 or later waits 30 s. _waiting stays raised for the whole delay so
             // the timer can show a waiting state.
-            try { await Task.Delay(TimeSpan.FromSeconds(Math.Min(30, 1 << Math.Min(attempt, 5))), ct).ConfigureAwait(false); }
+            try { await Task.Delay(TimeSpan.FromSeconds(Math.Min(Config.RetryMaxSec, 1 << Math.Min(attempt, 5))), ct).ConfigureAwait(false); }
             finally { Interlocked.Decrement(ref _waiting); }
         }
 
@@ -439,7 +439,7 @@ namespace ObtaFen
                         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Api.Token);
                         // The Range header's end is inclusive, hence end - 1.
                         req.Headers.Range = new RangeHeaderValue(start, end - 1);
-                        stall.CancelAfter(TimeSpan.FromSeconds(45));
+                        stall.CancelAfter(TimeSpan.FromSeconds(Config.StallSec));
                         using (var resp = await Api.Dl.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, stall.Token).ConfigureAwait(false))
                         using (stall.Token.Register(() => { try { resp.Dispose(); } catch { } }))
                         {
@@ -533,7 +533,7 @@ namespace ObtaFen
                     got += n;
                     Interlocked.Add(ref _done, n);
                     Interlocked.Exchange(ref _lastBytesAt, DateTime.UtcNow.Ticks);
-                    stall.CancelAfter(TimeSpan.FromSeconds(45));
+                    stall.CancelAfter(TimeSpan.FromSeconds(Config.StallSec));
                 }
             }
             catch { Interlocked.Add(ref _done, -got); throw; }

@@ -84,7 +84,7 @@ namespace ObtaFen
             // Only the setting "en" passes "en"; any other value, including null, launches with
             // "ru".
             _proc = Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = gameDir, UseShellExecute = false, Arguments = "-lang " + (_st.Lang == "en" ? "en" : "ru") });
-            _alive = new Timer(delegate { if (Running) Ticket.Alive(_gameDir, _sig, "on"); }, null, 5000, 5000); // пока игра жива — раз в 5 с
+            _alive = new Timer(delegate { if (Running) Ticket.Alive(_gameDir, _sig, "on"); }, null, Config.AliveSec * 1000, Config.AliveSec * 1000); // пока игра жива — раз в 5 с
             _started = DateTime.UtcNow;
             // If reading the id throws, pid stays 0, and ExitCrashKnown then always returns false.
             int pid = 0; try { pid = _proc.Id; } catch { }
@@ -158,7 +158,7 @@ namespace ObtaFen
                     if (!Ticket.Live(gameDir, "hard")) { if (_alive != null) _alive.Dispose(); Ticket.Alive(gameDir, _sig, "bye"); Log.Write("«Выгнать»: статус игре не записался — пишу «bye»"); }
                 }
                 else if (st != "ok") { Ticket.Live(gameDir, "soft"); } // иной статус — в билет
-            }, null, 60000, 60000);
+            }, null, Config.HeartbeatSec * 1000, Config.HeartbeatSec * 1000);
             begun.SetResult(true);
             return null;
         }
@@ -316,9 +316,9 @@ namespace ObtaFen
                             foreach (FileInfo f in di.GetFiles()) if (f.Length < 6 << 20) Add(f.FullName, "crash/" + f.Name);
                     }
                 }
-                // An archive over 12 << 20 = 12,582,912 bytes is deleted, and the caller receives
+                // An archive over Config.BugLogMaxBytes (12 MiB) is deleted, and the caller receives
                 // null.
-                if (new FileInfo(path).Length > 12 << 20) { File.Delete(path); return null; }
+                if (new FileInfo(path).Length > Config.BugLogMaxBytes) { File.Delete(path); return null; }
                 return path;
             }
             catch (Exception e) { Log.Write("Логи: " + e.Message); return null; }

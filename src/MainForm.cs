@@ -172,8 +172,8 @@ namespace ObtaFen
             _tray.ContextMenuStrip = menu;
             _tray.DoubleClick += (s, e) => ShowFromTray();
 
-            // 600000 ms is ten minutes between background checks.
-            _bg.Interval = 600000;
+            // Config.BackgroundCheckMin minutes between background checks.
+            _bg.Interval = Config.BackgroundCheckMin * 60 * 1000;
             // An async void handler; BackgroundUpdate catches its own exceptions, so none escape
             // to the message loop.
             _bg.Tick += async (s, e) => await BackgroundUpdate();
@@ -728,7 +728,7 @@ namespace ObtaFen
                         busy = _upd.Busy,
                         machine = Machine.Name,
                         lastOk = _st.LastOkCheck,
-                        offlineHours = 48,
+                        offlineHours = Config.OfflinePlayHours,
                         max = WindowState == FormWindowState.Maximized
                     };
                 case "activate":
