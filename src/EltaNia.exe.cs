@@ -216,10 +216,10 @@ namespace ObtaFen
             if (r.Code == "offline")
             {
                 // Сети нет — берем сохраненный.
-                var st2 = Load();
+                var saved = Load();
                 // The saved ticket must pass IsFresh, meaning not expired, the same version and
                 // both ticket and sig present.
-                if (st2 != null && IsFresh(st2, installedVersion)) return WriteToGame(gameDir, st2) ? null : "write_fail";
+                if (saved != null && IsFresh(saved, installedVersion)) return WriteToGame(gameDir, saved) ? null : "write_fail";
                 return "offline_no_ticket";
             }
             return r.Code ?? "error";

@@ -19,7 +19,7 @@ namespace ObtaFen
     static class Log
     {
         const string Head = "#TELDALIO-LOG-1";       // первая строка файла-v1
-        static readonly object L = new object();
+        static readonly object FileLock = new object();
         /// <summary>
         /// The flag is set before Upgrade runs, so a failing conversion is never retried in this
         /// process.
@@ -31,7 +31,7 @@ namespace ObtaFen
             // Every failure is swallowed, so Write never throws.
             try
             {
-                lock (L)
+                lock (FileLock)
                 {
                     if (!_upgraded) { _upgraded = true; Upgrade(); }
                     var fi = new FileInfo(Paths.LogFile);
@@ -86,7 +86,7 @@ namespace ObtaFen
             try
             {
                 string all;
-                lock (L)
+                lock (FileLock)
                 {
                     if (!File.Exists(Paths.LogFile)) return null;
                     // FileShare.ReadWrite lets this read succeed while another handle has the log
