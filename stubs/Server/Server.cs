@@ -11,7 +11,7 @@
  *                        signature, if any; this stand-in cannot sign)
  *   rate.txt             if present, packs are sent at this many bytes per second
  * Written by the server: cache/ (packs and chunk indexes of each build, made with the launcher's own
- * Cdc), events.txt, installs.txt, reviews/, bugs/<n>/. Each request is printed as "# <method> <path> <status>".
+ * Cdc and Hash), events.txt, installs.txt, reviews/, bugs/<n>/. Each request is printed as "# <method> <path> <status>".
  */
 using System;
 using System.Collections.Generic;
@@ -268,10 +268,8 @@ namespace StandIn
             if (Version.Parse(v) <= theirs) return null;
             byte[] b = File.ReadAllBytes(exe);
             string sig = File.Exists(exe + ".sig") ? File.ReadAllText(exe + ".sig").Trim() : null;
-            return new { version = v, sha256 = Hex(SHA256.Create().ComputeHash(b)), sig };
+            return new { version = v, sha256 = Hash.Sha256Hex(b), sig };
         }
-
-        static string Hex(byte[] b) { return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(); }
 
         /// <summary>The manifest of the newest build, made on first use.</summary>
         static Dictionary<string, object> Current()
@@ -310,7 +308,7 @@ namespace StandIn
                     Cdc.Split(new MemoryStream(all), (off, len, buf, at) =>
                     {
                         byte[] h = md5.ComputeHash(buf, at, len);
-                        string key = Hex(h);
+                        string key = Hash.Hex(h);
                         long[] e;
                         if (!seen.TryGetValue(key, out e))
                         {
@@ -334,9 +332,9 @@ namespace StandIn
                         foreach (var c in chunks) { w.Write(c.Key); w.Write(0); w.Write(c.Value[0]); w.Write((int)c.Value[1]); w.Write((int)c.Value[2]); w.Write((byte)c.Value[3]); }
                     }
                     byte[] idx = ix.ToArray();
-                    string isha = Hex(SHA256.Create().ComputeHash(idx));
+                    string isha = Hash.Sha256Hex(idx);
                     File.WriteAllBytes(Path.Combine(cache, "idx", isha), idx);
-                    files.Add(new Dictionary<string, object> { { "p", f.Substring(dir.Length + 1).Replace('\\', '/') }, { "s", all.Length }, { "h", Hex(SHA256.Create().ComputeHash(all)) }, { "i", isha } });
+                    files.Add(new Dictionary<string, object> { { "p", f.Substring(dir.Length + 1).Replace('\\', '/') }, { "s", all.Length }, { "h", Hash.Sha256Hex(all) }, { "i", isha } });
                     size += all.Length;
                 }
                 string exe = Directory.GetFiles(dir, "*.exe").Select(Path.GetFileName).FirstOrDefault();
